@@ -24,6 +24,58 @@ public class PremiumInfo
     [JsonPropertyName("perks")] public List<string> Perks { get; set; } = new();
 }
 
+public class HeroInfo
+{
+    [JsonPropertyName("image")] public string? Image { get; set; }
+}
+
+public class FeaturedInfo
+{
+    [JsonPropertyName("tag")]   public string Tag { get; set; } = "";
+    [JsonPropertyName("icon")]  public string? Icon { get; set; }
+    [JsonPropertyName("title")] public string Title { get; set; } = "";
+    [JsonPropertyName("text")]  public string Text { get; set; } = "";
+    [JsonPropertyName("url")]   public string Url { get; set; } = "";
+    [JsonPropertyName("image")] public string? Image { get; set; }
+}
+
+public class NewsInfo
+{
+    [JsonPropertyName("title")]  public string Title { get; set; } = "";
+    [JsonPropertyName("date")]   public string? Date { get; set; }
+    [JsonPropertyName("author")] public string? Author { get; set; }
+    [JsonPropertyName("tags")]   public List<string> Tags { get; set; } = new();
+    [JsonPropertyName("text")]   public string? Text { get; set; }
+    [JsonPropertyName("image")]  public string? Image { get; set; }
+}
+
+public class LinksInfo
+{
+    [JsonPropertyName("website")] public string? Website { get; set; }
+    [JsonPropertyName("terms")]   public string? Terms { get; set; }
+    [JsonPropertyName("rules")]   public string? Rules { get; set; }
+}
+
+public class ServerInfo
+{
+    [JsonPropertyName("name")]         public string? Name { get; set; }
+    [JsonPropertyName("tagline")]      public string? Tagline { get; set; }
+    [JsonPropertyName("players")]      public int Players { get; set; }
+    [JsonPropertyName("maxPlayers")]   public int MaxPlayers { get; set; }
+    [JsonPropertyName("hero")]         public HeroInfo? Hero { get; set; }
+    [JsonPropertyName("featured")]     public List<FeaturedInfo> Featured { get; set; } = new();
+    [JsonPropertyName("news")]         public List<NewsInfo> News { get; set; } = new();
+    [JsonPropertyName("changelog")]    public List<ChangelogInfo> Changelog { get; set; } = new();
+    [JsonPropertyName("newsSource")]   public string? NewsSource { get; set; }
+    [JsonPropertyName("premiumUrl")]   public string? PremiumUrl { get; set; }
+    [JsonPropertyName("premium")]      public PremiumInfo? Premium { get; set; }
+    [JsonPropertyName("minVersion")]   public string MinVersion { get; set; } = "";
+    [JsonPropertyName("filesBaseUrl")] public string? FilesBaseUrl { get; set; }
+    [JsonPropertyName("connect")]      public string Connect { get; set; } = "";
+    [JsonPropertyName("discord")]      public string? Discord { get; set; }
+    [JsonPropertyName("links")]        public LinksInfo Links { get; set; } = new();
+}
+
 public class AuthResult
 {
     [JsonPropertyName("ok")]      public bool Ok { get; set; }
@@ -38,7 +90,7 @@ public class ApiClient
 
     public async Task<ServerInfo> GetInfoAsync()
     {
-        var json = await Http.GetStringAsync("http://game-server.example:30120/dornevia_core/launcher/info");
+        var json = await Http.GetStringAsync(AppConfig.ApiUrl + "/info");
         return JsonSerializer.Deserialize<ServerInfo>(json) ?? new ServerInfo();
     }
 
@@ -61,7 +113,7 @@ public class ApiClient
                                                           Encoding.UTF8.GetBytes(body))).ToLowerInvariant();
 
         using var req = new HttpRequestMessage(HttpMethod.Post,
-            "http://game-server.example:30120/dornevia_core/launcher/auth");
+            AppConfig.ApiUrl + "/auth");
 
         req.Content = new StringContent(body, Encoding.UTF8, "application/json");
         req.Headers.Add("X-Vex-Signature", sig);

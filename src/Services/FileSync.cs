@@ -30,7 +30,7 @@ public class FileSync
     public async Task SyncAsync(string? filesBaseUrl, CancellationToken ct = default)
     {
         var baseUrl = string.IsNullOrWhiteSpace(filesBaseUrl)
-            ? "http://game-server.example:30120/dornevia_core/launcher/files/"
+            ? AppConfig.FilesUrl
             : filesBaseUrl.TrimEnd('/') + "/";
 
         Status?.Invoke("Fájlok ellenőrzése...");
@@ -100,9 +100,9 @@ public class FileSync
         };
         if (baseDir == null) return null;
 
-        var rel = (string.IsNullOrWhiteSpace(f.Dest) ? f.Path : f.Dest).Replace('/', '\\');
+        var rel = (string.IsNullOrWhiteSpace(f.Dest) ? f.Path : f.Dest).Replace('/', Path.DirectorySeparatorChar);
         if (Path.IsPathRooted(rel)) return null;          // abszolút útvonal nem engedett
-        var root = System.IO.Path.GetFullPath(baseDir).TrimEnd('\\') + '\\';
+        var root = System.IO.Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, rel));
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return null;
         return full;

@@ -48,6 +48,26 @@ public class UcpCharacter
     };
 }
 
+public class UcpRank
+{
+    [JsonPropertyName("name")] public string Name { get; set; } = "";
+}
+
+public class UcpClub
+{
+    [JsonPropertyName("label")]   public string Label { get; set; } = "";
+    [JsonPropertyName("color")]   public string Color { get; set; } = "";
+    [JsonPropertyName("expires")] public long Expires { get; set; }
+}
+
+public class UcpLevel
+{
+    [JsonPropertyName("level")]       public int Level { get; set; }
+    [JsonPropertyName("minutes")]     public long Minutes { get; set; }
+    [JsonPropertyName("nextMinutes")] public long? NextMinutes { get; set; }
+    [JsonPropertyName("progress")]    public double Progress { get; set; }
+}
+
 public class UcpMoney
 {
     [JsonPropertyName("cash")] public long Cash { get; set; }
@@ -57,6 +77,24 @@ public class UcpMoney
 public class UcpLinks
 {
     [JsonPropertyName("profile")] public string? Profile { get; set; }
+}
+
+public class UcpDevice
+{
+    [JsonPropertyName("serial")]  public string? Serial { get; set; }
+    [JsonPropertyName("device")]  public string? Device { get; set; }
+    [JsonPropertyName("current")] public bool? Current { get; set; }
+    [JsonPropertyName("last")]    public long? Last { get; set; }
+    [JsonPropertyName("version")] public string? Version { get; set; }
+}
+
+public class UcpLoginResult
+{
+    [JsonPropertyName("token")]     public string? Token { get; set; }
+    [JsonPropertyName("twoFactor")] public bool TwoFactor { get; set; }
+    [JsonPropertyName("code")]      public string? Code { get; set; }
+    [JsonPropertyName("email")]     public string? Email { get; set; }
+    [JsonPropertyName("message")]   public string? Message { get; set; }
 }
 
 public class UcpException : Exception
@@ -119,7 +157,7 @@ public static class UcpClient
     private static async Task<T> Send<T>(HttpMethod method, string path, object? body = null, bool auth = false)
     {
         // The request is disposed in the finally block, covering every early throw.
-        var req = new HttpRequestMessage(method, "https://ucp.example/api/launcher" + path);
+        var req = new HttpRequestMessage(method, AppConfig.UcpUrl + path);
         HttpResponseMessage res;
         try
         {
@@ -226,7 +264,7 @@ public static class UcpClient
         if (!HasToken) return null;
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, "https://ucp.example/api/launcher/portrait");
+            using var req = new HttpRequestMessage(HttpMethod.Get, AppConfig.UcpUrl + "/portrait");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
             using HttpResponseMessage res = await ApiClient.Http.SendAsync(req);
             if (!res.IsSuccessStatusCode) return null;

@@ -4,9 +4,17 @@ using System.IO;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 namespace NorleTro.Services;
+
+public class UpdateInfo
+{
+    [JsonPropertyName("version")] public string Version { get; set; } = "";
+    [JsonPropertyName("url")]     public string Url { get; set; } = "";
+    [JsonPropertyName("sha256")]  public string? Sha256 { get; set; }
+}
 
 public static class Updater
 {
@@ -14,7 +22,7 @@ public static class Updater
     {
         try
         {
-            var json = await ApiClient.Http.GetStringAsync("https://game-updates.example/download/version.json?t="+DateTime.UtcNow.Ticks);
+            var json = await ApiClient.Http.GetStringAsync(AppConfig.UpdateUrl+"?t="+DateTime.UtcNow.Ticks);
             var info = JsonSerializer.Deserialize<UpdateInfo>(json); if(info==null||string.IsNullOrWhiteSpace(info.Url)) return null;
             if(!info.Url.StartsWith("https://",StringComparison.OrdinalIgnoreCase)) return null; // update URL vedelem
             return Compare(info.Version,"1.1.0")>0 ? info : null;
