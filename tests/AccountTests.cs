@@ -42,8 +42,8 @@ public class AccountTests
 
         var me = await UcpClient.MeAsync();
         Assert.Equal(("Pista", 7, "Admin", "Gold"), (me.Account.Username, me.Account.AccountId, me.Account.AdminRank.Name, me.Account.Club?.Label));
-        Assert.Equal(("Kovács Pista", 4, 750L, "RENDŐR"), (me.Character.Name, me.Character.Level.Level,
-            me.Character.Level.NextMinutes, me.Character.JobLabel.ToUpper()));
+        Assert.Equal(("Kovács Pista", 4, 750L, "Rendőr"), (me.Character.Name, me.Character.Level.Level,
+            me.Character.Level.NextMinutes, me.Character.JobLabel));
         Assert.Equal(2000, me.Character.Money.Bank);
         Assert.Equal("Szabó Anna", me.Characters.Single().Name);
         Assert.Equal(("AB12", true), (me.Devices[0].Serial, me.Devices[0].Current));
