@@ -663,8 +663,8 @@ public partial class MainWindow : Window
     private async void Connect_Click(object sender, RoutedEventArgs e)
     {
         // _busy blocks re-entry while an earlier connect is still awaiting. Tray "connect"
-        // requests reach this same handler.
-        if (_busy) return;
+        // requests reach this same handler, so a Connect that ApplyInfo disabled blocks them too.
+        if (_busy || !ConnectButton.IsEnabled) return;
         _busy = true;
         ConnectButton.IsEnabled = false;
         try
@@ -726,7 +726,8 @@ public partial class MainWindow : Window
         finally
         {
             _busy = false;
-            ConnectButton.IsEnabled = true;
+            // An outdated client keeps Connect disabled, as ApplyInfo left it.
+            ConnectButton.IsEnabled = _info is null || CompareVersion("1.1.0", _info.MinVersion) >= 0;
             Progress.Value = 0;
             Progress.Visibility = Visibility.Collapsed;
         }
