@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace VexStub
 {
@@ -34,9 +35,18 @@ namespace VexStub
                 psi.WorkingDirectory = Path.GetDirectoryName(launcher);
                 Process.Start(psi);
             }
-            catch (System.ComponentModel.Win32Exception)
+            catch (System.ComponentModel.Win32Exception ex)
             {
-                // A felhasználó elutasította az UAC-kérdést — csendben kilépünk.
+                // 1223 (ERROR_CANCELLED): a felhasználó elutasította az UAC-kérdést — csendben kilépünk.
+                // Minden más hibát megmutatunk.
+                if (ex.NativeErrorCode != 1223)
+                {
+                    System.Windows.Forms.MessageBox.Show(
+                        "Nem sikerült elindítani a launchert:\n" + launcher + "\n\n" + ex.Message,
+                        "vexRPG", System.Windows.Forms.MessageBoxButtons.OK,
+                        System.Windows.Forms.MessageBoxIcon.Warning);
+                    return 1;
+                }
             }
             // Exit code 0 also covers a declined elevation prompt.
             return 0;
@@ -44,10 +54,11 @@ namespace VexStub
 
         static string Quote(string s)
         {
-            // Only arguments containing a space or a quote are wrapped, and inner quotes get a
-            // backslash, so my "x" becomes "my \"x\"".
-            return (s.IndexOfAny(new char[] { ' ', '"' }) < 0)
-                 ? s : "\"" + s.Replace("\"", "\\\"") + "\"";
+            // Empty arguments and those containing a space or a quote are wrapped; inner quotes get a
+            // backslash, and the backslashes before a quote or the closing quote are doubled, so
+            // my "x" becomes "my \"x\"" and C:\a b\ becomes "C:\a b\\".
+            return (s.Length > 0 && s.IndexOfAny(new char[] { ' ', '"' }) < 0)
+                 ? s : "\"" + Regex.Replace(Regex.Replace(s, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1") + "\"";
         }
     }
 }
