@@ -58,7 +58,7 @@ namespace VexStub
             // backslash, and the backslashes before a quote or the closing quote are doubled, so
             // my "x" becomes "my \"x\"" and C:\a b\ becomes "C:\a b\\".
             return (s.Length > 0 && s.IndexOfAny(new char[] { ' ', '"' }) < 0)
-                 ? s : "\"" + Regex.Replace(Regex.Replace(s, "(\\\\*)\"", "$1$1\\\""), "(\\\\+)$", "$1$1") + "\"";
+                 ? s : "\"" + Regex.Replace(Regex.Replace(s, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
     }
 }
