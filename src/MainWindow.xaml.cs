@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        Track.SetText(ServerTitle, ((string.IsNullOrWhiteSpace(_info.Name) ? "dorneVia" : _info.Name).ToUpper(Hu) + " SZERVER"));
+        Track.SetText(ServerTitle, (string.IsNullOrWhiteSpace(_info.Name) ? "dorneVia" : _info.Name).ToUpper(Hu) + " SZERVER");
         if (!string.IsNullOrWhiteSpace(_info.Tagline))
         {
             Tagline.Text = _info.Tagline;
@@ -650,8 +650,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var dir = PhotoStore.Folder;
-            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + dir + "\"") { UseShellExecute = false });
+            Process.Start(new ProcessStartInfo("explorer.exe", "\"" + PhotoStore.Folder + "\"") { UseShellExecute = false });
         }
         catch (Exception ex) { SetState(StateKind.Error, "Nem sikerült megnyitni a mappát: " + ex.Message); }
         // The new-photo counter is reset even when opening Explorer fails.
@@ -798,8 +797,8 @@ public partial class MainWindow : Window
         // Belépő nézetre lépéskor rögtön a kód mezőbe, ha épp a 2. lépés él.
         if (page == PageKind.Login)
             Dispatcher.BeginInvoke(() =>
-                (LoginStep1.Visibility == Visibility.Visible ? (Control)LoginUser : LoginCode).Focus(),
-                System.Windows.Threading.DispatcherPriority.Input);
+                (LoginStep1.Visibility == Visibility.Visible ? LoginUser : LoginCode).Focus(),
+                DispatcherPriority.Input);
         if (page == PageKind.Account) UpdatePhotos();
     }
 

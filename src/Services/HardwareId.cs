@@ -69,8 +69,7 @@ public static class HardwareId
             }
         }
         catch { }
-        var fallback = Wmi("Win32_DiskDrive", "SerialNumber");
-        return fallback;   // VM-en üres lehet
+        return Wmi("Win32_DiskDrive", "SerialNumber");   // VM-en üres lehet
     }
 
     private static bool IsUseful(string? v)
