@@ -150,7 +150,7 @@ public sealed class LocalServer : IDisposable
         }
 
         var pre = head.ToArray();
-        var lines = System.Text.Encoding.ASCII.GetString(pre, 0, hdrEnd).Split("\r\n");
+        var lines = Encoding.ASCII.GetString(pre, 0, hdrEnd).Split("\r\n");
         var first = lines[0].Split(' ');
         if (first.Length < 2) return null;
 
@@ -313,7 +313,7 @@ public sealed class LocalServer : IDisposable
         var reason = status switch { 200 => "OK", 204 => "No Content", 401 => "Unauthorized",
             403 => "Forbidden", 404 => "Not Found", 413 => "Payload Too Large",
             415 => "Unsupported Media Type", _ => "Error" };
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         sb.Append($"HTTP/1.1 {status} {reason}\r\n");
         if (origin != null)
         {
@@ -331,7 +331,7 @@ public sealed class LocalServer : IDisposable
         sb.Append(cache ? "Cache-Control: private, max-age=86400\r\n" : "Cache-Control: no-store\r\n");
         sb.Append("X-Content-Type-Options: nosniff\r\n");
         sb.Append($"Content-Length: {body?.Length ?? 0}\r\nConnection: close\r\n\r\n");
-        var head = System.Text.Encoding.ASCII.GetBytes(sb.ToString());
+        var head = Encoding.ASCII.GetBytes(sb.ToString());
         await s.WriteAsync(head);
         if (body is { Length: > 0 }) await s.WriteAsync(body);
         await s.FlushAsync();
