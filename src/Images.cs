@@ -11,9 +11,8 @@ public static class Images
         if (string.IsNullOrWhiteSpace(src)) return null;
         try
         {
-            var baseUrl = string.IsNullOrWhiteSpace(info.FilesBaseUrl) ? AppConfig.FilesUrl : info.FilesBaseUrl.TrimEnd('/') + "/";
             // Abszolút src esetén a base figyelmen kívül marad.
-            var uri = new Uri(new Uri(baseUrl), src);
+            var uri = new Uri(new Uri(FileSync.BaseUrl(info.FilesBaseUrl)), src);
             if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return null;
             return new BitmapImage(uri);
         }

@@ -29,9 +29,7 @@ public class FileSync
 
     public async Task SyncAsync(string? filesBaseUrl, CancellationToken ct = default)
     {
-        var baseUrl = string.IsNullOrWhiteSpace(filesBaseUrl)
-            ? AppConfig.FilesUrl
-            : filesBaseUrl.TrimEnd('/') + "/";
+        var baseUrl = BaseUrl(filesBaseUrl);
 
         Status?.Invoke("Fájlok ellenőrzése...");
         var manifest = JsonSerializer.Deserialize<Manifest>(
@@ -85,6 +83,12 @@ public class FileSync
         Status?.Invoke("Fájlok frissítve.");
         Progress?.Invoke(1);
     }
+
+    /// <summary>A fájlok címe "/"-re végződve; ha a szerver nem adott, az AppConfig.FilesUrl.</summary>
+    public static string BaseUrl(string? filesBaseUrl)
+        => string.IsNullOrWhiteSpace(filesBaseUrl)
+            ? AppConfig.FilesUrl
+            : filesBaseUrl.TrimEnd('/') + "/";
 
     /// <summary>
     /// Célpont → helyi gyökér. A "dest" elsődleges a "path"-szal szemben; az
