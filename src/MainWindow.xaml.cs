@@ -263,7 +263,7 @@ public partial class MainWindow : Window
         Track.SetText(ConnectText, "CSATLAKOZÁS");
         // A client older than MinVersion disables Connect entirely. Until then the button keeps
         // its retry or connect role set by the earlier branches.
-        if (CompareVersion("1.1.0", _info.MinVersion) < 0)
+        if (Outdated)
         {
             SetState(StateKind.Error, "Elavult kliens. Indítsd újra a launchert a frissítéshez.");
             ConnectButton.IsEnabled = false;
@@ -278,6 +278,9 @@ public partial class MainWindow : Window
         SetState(StateKind.Ok, "");
         ConnectButton.IsEnabled = true;
     }
+
+    /// <summary>The server's MinVersion is newer than this client; without server info it is not.</summary>
+    private bool Outdated => _info is not null && CompareVersion("1.1.0", _info.MinVersion) < 0;
 
     /// <summary>
     /// PremiumUrl is used first; Premium.Url applies only when it is blank. With both missing, the
@@ -726,7 +729,7 @@ public partial class MainWindow : Window
         {
             _busy = false;
             // An outdated client keeps Connect disabled, as ApplyInfo left it.
-            ConnectButton.IsEnabled = _info is null || CompareVersion("1.1.0", _info.MinVersion) >= 0;
+            ConnectButton.IsEnabled = !Outdated;
             Progress.Value = 0;
             Progress.Visibility = Visibility.Collapsed;
         }
